@@ -192,7 +192,7 @@ namespace SharkLogTools10
             // the end is copied first, then the part from sumLen to rBuffStart, which puts the
             // oldest data first. For example, with a 1000-byte buffer, sumLen 100 and rBuffStart
             // 400, 600 bytes are copied first and then 300.
-            i = LogBuff.Length - (int)rBuffStart - sumLen;
+            i = LogBuff.Length - (int)rBuffStart;
 
             byte[] log = new byte[LogDataLen];
             Array.Copy(LogBuff, j, log, 0, i);
