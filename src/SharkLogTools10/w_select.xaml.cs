@@ -33,7 +33,7 @@ namespace SharkLogTools10
                 }
                 i++;
             }
-            Console.WriteLine("线条数量:" + i.ToString());
+            Console.WriteLine("线条数量:" + cb_line_enable.Count.ToString());
         }
 
         private void Cb1_Click(object sender, RoutedEventArgs e)
