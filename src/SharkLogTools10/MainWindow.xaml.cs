@@ -36,7 +36,7 @@ namespace SharkLogTools10
 
             //开启上位机协议解析库
             SGlobalVariable.mUsbCommunication.Open();
-            ((HidUsbCommunication)(SGlobalVariable.mUsbCommunication)).ReceiveEvent += IsComComplete;
+            SGlobalVariable.mUsbCommunication.ReceiveEvent += IsComComplete;
 
             //初始化数据缓冲区
             LogBuff = new byte[LogBuffSize];
@@ -46,7 +46,7 @@ namespace SharkLogTools10
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            ((HidUsbCommunication)(SGlobalVariable.mUsbCommunication)).Init(this);
+            SGlobalVariable.mUsbCommunication.Init(this);
             //读取飞机数据定时器
             DispatcherTimer timerWave = new DispatcherTimer();
             // A 20 ms tick drives both the upload timeout and the waveform redraw.
@@ -290,7 +290,7 @@ namespace SharkLogTools10
             int[] tmp = new int[LineNameList.Length];
 
             //更改数据长度
-            osc1.LineDataMaxLength = (int)(log_data_list.Count);
+            osc1.LineDataMaxLength = log_data_list.Count;
             osc1.MakeLineList(LineNameList);
             osc1.StopInput = false;
             for (int i = 0; i < log_data_list.Count; i++)
