@@ -67,10 +67,9 @@ namespace SharkLogTools10
                 //上传起始地址
                 LogUploadCount = 0;
                 //发送起始 地址
-                byte[] u32 = new byte[4];
                 // The request payload is the 4-byte offset to read from. A download always starts
                 // at offset 0.
-                u32 = BitConverter.GetBytes(LogUploadCount);
+                byte[] u32 = BitConverter.GetBytes(LogUploadCount);
                 SGlobalVariable.mUsbCommunication.UsbPackToUart(ref u32, SGlobalVariable.CI_RequestLog, 4);
             }
             else
@@ -118,10 +117,9 @@ namespace SharkLogTools10
                         return;
                     Array.Copy(databuf, 8, LogBuff, LogUploadCount, lenUpload);
                     //请求下一个数据包
-                    byte[] u32 = new byte[4];
                     // The next request asks for the offset just past this chunk. For example, 0
                     // plus a 256-byte chunk asks for offset 256.
-                    u32 = BitConverter.GetBytes(LogUploadCount + lenUpload);
+                    byte[] u32 = BitConverter.GetBytes(LogUploadCount + lenUpload);
                     SGlobalVariable.mUsbCommunication.UsbPackToUart(ref u32, SGlobalVariable.CI_RequestLog, 4);
                 }
                 else if (lenUpload == 0)
@@ -263,8 +261,7 @@ namespace SharkLogTools10
             Title = fpath;
             try
             {
-                string path = fpath;
-                LogBuff = File.ReadAllBytes(path);
+                LogBuff = File.ReadAllBytes(fpath);
                 record_process();
             }
             catch (Exception e)
