@@ -132,11 +132,11 @@ namespace SharkLogTools10
 
                     try
                     {
-                        SaveFileDialog sveCsvFilePath = new SaveFileDialog();
-                        sveCsvFilePath.FileName = "shark_log.xlog"; // 默认文件名
-                        if (sveCsvFilePath.ShowDialog() == false)
+                        SaveFileDialog saveFileDialog = new SaveFileDialog();
+                        saveFileDialog.FileName = "shark_log.xlog"; // 默认文件名
+                        if (saveFileDialog.ShowDialog() == false)
                             return;
-                        string sFileName = sveCsvFilePath.FileName;
+                        string sFileName = saveFileDialog.FileName;
                         // 把数据写入文件
                         File.WriteAllBytes(sFileName, LogBuff);
                     }
