@@ -25,7 +25,7 @@ namespace SharkLogTools10
                 if (c != null)
                 {
                     cb_line_enable.Add(c);
-                    c.Click += Cb1_Click;
+                    c.Click += Cb_line_Click;
                 }
                 else
                 {
@@ -36,7 +36,7 @@ namespace SharkLogTools10
             Console.WriteLine("线条数量:" + cb_line_enable.Count.ToString());
         }
 
-        private void Cb1_Click(object sender, RoutedEventArgs e)
+        private void Cb_line_Click(object sender, RoutedEventArgs e)
         {
             // Raises the event with the clicked checkbox; with no subscribers the click is
             // ignored.
